@@ -122,7 +122,6 @@ namespace DRAVEVIA.CIU.Tests
             GlobalSettings.AppSettings.FrameMoveInterval = 100;
             m_Context.Initialize();
             m_Context.Start();
-            m_Vms.Client = false;
 
             WaitFor(() => m_Context.ThreadHeartBeat >= 20);
             Assert.Equal(0, PublishCount());
@@ -135,8 +134,9 @@ namespace DRAVEVIA.CIU.Tests
             Assert.Equal(2, first[43]);
 
             m_Vms.Client = true;
-            WaitFor(() => PublishCount() >= 2);
-            Assert.Equal(1, Block(1)[43]);
+            int count = PublishCount();
+            WaitFor(() => PublishCount() >= count + 2);
+            Assert.Equal(1, Block(-1)[43]);
             lock (m_Dc.Published)
             {
                 Assert.True((m_Dc.PublishTimes[1] - m_Dc.PublishTimes[0]).TotalMilliseconds >= 100);
@@ -144,7 +144,7 @@ namespace DRAVEVIA.CIU.Tests
 
             m_Context.StopContextItem("tester", "VMS_LROS");
             m_Context.StopContextItem("tester", "WMS_ST");
-            int count = PublishCount();
+            count = PublishCount();
             WaitFor(() => PublishCount() >= count + 2);
             byte[] last = Block(-1);
             Assert.Equal(0, last[42]);
