@@ -14,6 +14,7 @@ namespace DRAVEVIA.CIU.Logging
         internal CiuLogger(string name)
         {
             FilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs", name + ".log");
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
         }
 
         internal string FilePath { get; }
@@ -43,7 +44,6 @@ namespace DRAVEVIA.CIU.Logging
 
             lock (m_Lock)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
                 File.AppendAllText(FilePath, line + Environment.NewLine);
             }
         }
