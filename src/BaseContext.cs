@@ -210,6 +210,10 @@ namespace DRAVEVIA.CIU.Base
         {
         }
 
+        #endregion Public Methods
+
+        #region Private Methods
+
         /// <summary>
         /// Every item is initialised in a fixed order, skipping null ones. An exception from one
         /// item stops the rest and propagates out of Initialize.
