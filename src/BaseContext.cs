@@ -467,148 +467,127 @@ namespace DRAVEVIA.CIU.Base
             if (AntiClient != null)
             {
                 Logger.Info("Stop anticollision client...");
-                Task task = AntiClient.StopAsync();
-                task_list.Add(task);
+                task_list.Add(AntiClient.StopAsync());
             }
 
             if (AntiServer != null)
             {
                 Logger.Info("Stop anticollision server...");
-                Task task = AntiServer.StopAsync();
-                task_list.Add(task);
+                task_list.Add(AntiServer.StopAsync());
             }
 
             if (ConsoleServer_RocControl != null)
             {
                 Logger.Info("Stop console server of roc control ...");
-                Task task = ConsoleServer_RocControl.StopAsync();
-                task_list.Add(task);
+                task_list.Add(ConsoleServer_RocControl.StopAsync());
             }
 
             if (ConsoleServer_RocView != null)
             {
                 Logger.Info("Stop console server of roc view ...");
-                Task task = ConsoleServer_RocView.StopAsync();
-                task_list.Add(task);
+                task_list.Add(ConsoleServer_RocView.StopAsync());
             }
 
             if (ConsoleServer_AcocControl != null)
             {
                 Logger.Info("Stop console server of acoc control ...");
-                Task task = ConsoleServer_AcocControl.StopAsync();
-                task_list.Add(task);
+                task_list.Add(ConsoleServer_AcocControl.StopAsync());
             }
 
             if (ConsoleServer_AcocView != null)
             {
                 Logger.Info("Stop console server of acoc view ...");
-                Task task = ConsoleServer_AcocView.StopAsync();
-                task_list.Add(task);
+                task_list.Add(ConsoleServer_AcocView.StopAsync());
             }
 
             if (AccsClient_Qcms != null)
             {
                 Logger.Info("Stop accs client of qcms...");
-                Task task = AccsClient_Qcms.StopAsync();
-                task_list.Add(task);
+                task_list.Add(AccsClient_Qcms.StopAsync());
             }
 
             if (AccsClient_Cmsh != null)
             {
                 Logger.Info("Stop accs client of cmsh...");
-                Task task = AccsClient_Cmsh.StopAsync();
-                task_list.Add(task);
+                task_list.Add(AccsClient_Cmsh.StopAsync());
             }
 
             if (AccsClient_Cmsl != null)
             {
                 Logger.Info("Stop accs client of cmsl...");
-                Task task = AccsClient_Cmsl.StopAsync();
-                task_list.Add(task);
+                task_list.Add(AccsClient_Cmsl.StopAsync());
             }
 
             if (AccsClient_Console != null)
             {
                 Logger.Info("Stop accs client of console...");
-                Task task = AccsClient_Console.StopAsync();
-                task_list.Add(task);
+                task_list.Add(AccsClient_Console.StopAsync());
             }
 
             if (AccsClient_Wstui != null)
             {
                 Logger.Info("Stop accs client of wstui...");
-                Task task = AccsClient_Wstui.StopAsync();
-                task_list.Add(task);
+                task_list.Add(AccsClient_Wstui.StopAsync());
             }
 
             if (WmsClient_PT != null)
             {
                 Logger.Info("Stop wms client of primary trolley...");
-                Task task = WmsClient_PT.StopAsync();
-                task_list.Add(task);
+                task_list.Add(WmsClient_PT.StopAsync());
             }
 
             if (WmsClient_ST != null)
             {
                 Logger.Info("Stop wms client of secondary trolley...");
-                Task task = WmsClient_ST.StopAsync();
-                task_list.Add(task);
+                task_list.Add(WmsClient_ST.StopAsync());
             }
 
             if (WmsClient_LP != null)
             {
                 Logger.Info("Stop wms client of lashing platform...");
-                Task task = WmsClient_LP.StopAsync();
-                task_list.Add(task);
+                task_list.Add(WmsClient_LP.StopAsync());
             }
 
             if (VmsServer_Lros != null)
             {
                 Logger.Info("Stop vms server of lros ...");
-                Task task = VmsServer_Lros.StopAsync();
-                task_list.Add(task);
+                task_list.Add(VmsServer_Lros.StopAsync());
             }
 
             if (VmsServer_Cabin != null)
             {
                 Logger.Info("Stop vms server of cabin ...");
-                Task task = VmsServer_Cabin.StopAsync();
-                task_list.Add(task);
+                task_list.Add(VmsServer_Cabin.StopAsync());
             }
 
             if (TdspServer != null)
             {
                 Logger.Info("Stop tdsp server...");
-                Task task = TdspServer.StopAsync();
-                task_list.Add(task);
+                task_list.Add(TdspServer.StopAsync());
             }
 
             if (RmsServer != null)
             {
                 Logger.Info("Stop rms server...");
-                Task task = RmsServer.StopAsync();
-                task_list.Add(task);
+                task_list.Add(RmsServer.StopAsync());
             }
 
             if (CnrsClient != null)
             {
                 Logger.Info("Stop cnrs client...");
-                Task task = CnrsClient.StopAsync();
-                task_list.Add(task);
+                task_list.Add(CnrsClient.StopAsync());
             }
 
             if (AudioClient != null)
             {
                 Logger.Info("Stop audio client...");
-                Task task = AudioClient.StopAsync();
-                task_list.Add(task);
+                task_list.Add(AudioClient.StopAsync());
             }
 
             if (DcClient != null)
             {
                 Logger.Info("Stop datacenter client...");
-                Task task = DcClient.StopAsync();
-                task_list.Add(task);
+                task_list.Add(DcClient.StopAsync());
             }
 
             try
