@@ -41,7 +41,7 @@ namespace DRAVEVIA.CIU.Base
         private readonly byte[] m_AlarmStatus = new byte[ALARM_PAYLOAD_LENGTH];
 
         /// <summary>
-        /// Nothing shown ever sets this event, so WaitOne in WorkThread always runs its full
+        /// Nothing sets this event, so WaitOne in WorkThread always runs its full
         /// timeout and acts as the loop's sleep.
         /// </summary>
         private readonly AutoResetEvent m_ThreadWait = new AutoResetEvent(false);
